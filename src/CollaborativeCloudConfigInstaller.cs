@@ -1,9 +1,7 @@
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.CommonFilter;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Trace;
 using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Core.YunZhiJia;
 using Kingdee.BOS.Install.Core;

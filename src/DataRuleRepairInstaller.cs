@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Kingdee.BOS;
-using Kingdee.BOS.Core.CommonFilter;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using System.Data;
