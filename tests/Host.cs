@@ -86,5 +86,15 @@ namespace InstallPlugIns.Tests
             }
             return rows;
         }
+
+        /// <summary>
+        /// The schema and every row of the database, to tell whether a run changed anything.
+        /// </summary>
+        public static string Dump(Context ctx)
+        {
+            return string.Join("\n", Rows(ctx, "SELECT name, sql FROM sqlite_master ORDER BY name")
+                .Concat(Rows(ctx, "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name")
+                    .SelectMany(table => Rows(ctx, $"SELECT '{table}', * FROM \"{table}\""))));
+        }
     }
 }
