@@ -30,6 +30,7 @@ namespace Kingdee.BOS.Install.PlugIn
         public override void OnPostInstall(object sender, AbstractKDInstaller installer)
         {
             base.OnPostInstall(sender, installer);
+            InitData(installer.Context);
         }
 
         /// <summary>

@@ -88,10 +88,10 @@ namespace Kingdee.BOS.ServiceHelper
             var root = XElement.Parse(parameters);
             foreach (var name in parameter.Names)
             {
-                root.SetElementValue(name, parameter[name]);
+                root.SetElementValue(name, Convert.ToString(parameter[name]));
             }
             DBUtils.Execute(ctx, "UPDATE T_BAS_SYSPARAMETER SET FPARAMETERS = @FPARAMETERS" + RowFilter,
-                RowKey(formId, orgId, acctBookId).Append(new SqlParam("@FPARAMETERS", KDDbType.String, root.ToString())).ToArray());
+                RowKey(formId, orgId, acctBookId).Append(new SqlParam("@FPARAMETERS", KDDbType.String, root.ToString(SaveOptions.DisableFormatting))).ToArray());
             return result;
         }
 

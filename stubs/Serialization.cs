@@ -54,7 +54,7 @@ namespace Kingdee.BOS.Serialization
         {
             var dynamicObject = (DynamicObject)obj;
             return new XElement(businessInfo.GetForm().Id,
-                dynamicObject.Names.Select(name => new XElement(name, System.Convert.ToString(dynamicObject[name], Culture)))).ToString();
+                dynamicObject.Names.Select(name => new XElement(name, System.Convert.ToString(dynamicObject[name], Culture)))).ToString(SaveOptions.DisableFormatting);
         }
 
         public override object Read(string xml)

@@ -62,6 +62,10 @@ INSERT INTO T_WF_MULTIAPPROVALDESC (FMATABNAME) VALUES ('T_MA_NEW'), ('T_MA_HALF
         [InlineData(typeof(AttachmentPermissionInstaller), PermissionRows)]
         [InlineData(typeof(CreatePrimaryKeyInstaller), "")]
         [InlineData(typeof(CreateMultiApprovalColumnsInstaller), MultiApprovalTables)]
+        [InlineData(typeof(IntelligenceDataHostInstaller), @"INSERT INTO T_BAS_SCHEDULEINFO (FSCHEDULETYPEID, FSTATUS) VALUES ('BAS_IntelligenceGetCloud', '1');
+            INSERT INTO T_BAS_SYSPARAMETER (FORGID, FACCTBOOKID, FPARAMETEROBJID, FPARAMETERS)
+                VALUES (0, 0, 'BAS_IntelligenceDataSystemParam', '<P><FIntelligenceUrl>https://idata-api.cloud-host.example</FIntelligenceUrl></P>')")]
+        [InlineData(typeof(DataRuleRepairInstaller), "INSERT INTO T_SEC_DATARULE (FITEMID, FXML) VALUES ('R1', '<DataRule><CustomFilterSetting>oversized</CustomFilterSetting></DataRule>')")]
         public void On_the_management_centre_database_nothing_changes(Type plugIn, string rows)
         {
             var ctx = Host.NewDatabase(Context.DataBaseCategory.AdminDatabase);
