@@ -185,19 +185,30 @@ INSERT INTO T_BAS_YUNZHIJIAINFO (FEID, FISPRIVATE, FISSENDMSG, FCLOUDSERVICEHOST
             Assert.Equal(expected, new DataRuleRepairInstaller().GetMaxLenght(ctx, "R1"));
         }
 
-        [Theory]
-        [InlineData(Context.DataBaseCategory.MSSQLSERVER, "PUR_Order|R3|T_BAS_BILLNOREPAIR_R3,SAL_Order|R1|T_BAS_BILLNOREPAIR_R1")]
-        [InlineData((Context.DataBaseCategory)0, "")]
-        public void BuildBillNoRepairInstaller_builds_the_repair_tables_on_MSSQLSERVER_only(Context.DataBaseCategory category, string map)
+        private const string BillCodeRules = "INSERT INTO T_BAS_BILLCODERULE (FID, FBILLFORMID, FISREPAIR) VALUES ('R1', 'SAL_Order', '1'), ('R2', 'SAL_Order', '0'), ('R3', 'PUR_Order', '1')";
+
+        [Fact]
+        public void BuildBillNoRepairInstaller_on_MSSQLSERVER_builds_a_table_for_each_repair_rule()
         {
-            var ctx = Host.NewDatabase(category);
-            Host.Execute(ctx, "INSERT INTO T_BAS_BILLCODERULE (FID, FBILLFORMID, FISREPAIR) VALUES ('R1', 'SAL_Order', '1'), ('R2', 'SAL_Order', '0'), ('R3', 'PUR_Order', '1')");
+            var ctx = Host.NewDatabase(Context.DataBaseCategory.MSSQLSERVER);
+            Host.Execute(ctx, BillCodeRules);
 
             Host.Run(ctx, new BuildBillNoRepairInstaller());
 
-            Assert.Equal(map, string.Join(",", Host.Rows(ctx, "SELECT name FROM sqlite_master WHERE name = 'T_BAS_BILLNOREPAIRMAP'").Count == 0
-                ? new System.Collections.Generic.List<string>()
-                : Host.Rows(ctx, "SELECT * FROM T_BAS_BILLNOREPAIRMAP WHERE FTABLENAME IN (SELECT name FROM sqlite_master) ORDER BY 1")));
+            Assert.Equal(new[] { "PUR_Order|R3|T_BAS_BILLNOREPAIR_R3", "SAL_Order|R1|T_BAS_BILLNOREPAIR_R1" }, Host.Rows(ctx,
+                "SELECT m.FFORMID, m.FRULEID, t.name FROM T_BAS_BILLNOREPAIRMAP m JOIN sqlite_master t ON t.name = m.FTABLENAME ORDER BY 1"));
+        }
+
+        [Fact]
+        public void BuildBillNoRepairInstaller_on_another_category_builds_nothing()
+        {
+            var ctx = Host.NewDatabase();
+            Host.Execute(ctx, BillCodeRules);
+            var before = Host.Dump(ctx);
+
+            Host.Run(ctx, new BuildBillNoRepairInstaller());
+
+            Assert.Equal(before, Host.Dump(ctx));
         }
 
         [Fact]
