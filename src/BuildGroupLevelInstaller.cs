@@ -43,7 +43,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     $"开始获取所有基础资料FormId");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             List<string> allFormIds = new List<string>();
 
@@ -80,7 +80,7 @@ namespace Kingdee.BOS.Install.PlugIn
             }
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
                      $"获取所有基础资料FormId完毕");
@@ -90,7 +90,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     $"开始获取所有基础资料中分组字段");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                    $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                    $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             Dictionary<string, GroupField> dicGroupFields = new Dictionary<string, GroupField>();
 
@@ -127,7 +127,7 @@ namespace Kingdee.BOS.Install.PlugIn
             }
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
                      $"获取所有基础资料中分组字段完毕");
@@ -136,7 +136,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     $"开始获取所有分组字段对应表名");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             List<string> groupTableNames = new List<string>();
             foreach (var item in dicGroupFields.Values)
@@ -152,7 +152,7 @@ namespace Kingdee.BOS.Install.PlugIn
             }
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
                      $"获取所有分组字段对应表名完毕");
@@ -161,12 +161,12 @@ namespace Kingdee.BOS.Install.PlugIn
                     $"开始创建所有分组级次信息表");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             List<TempObj> tempObjs = CreateGroupLevelTable(groupTableNames);
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
                      $"创建所有分组级次信息表完毕");
@@ -175,11 +175,11 @@ namespace Kingdee.BOS.Install.PlugIn
                     $"开始获取所有分组级次信息");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                    $"BeginTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
             GetCustomGroupData(tempObjs);
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
-                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")}");
+                 $"EndTime:{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(base.Context, "Install PlugIn",
                      $"获取所有分组级次信息完毕");

@@ -37,7 +37,7 @@ namespace Kingdee.BOS.Install.PlugIn
         private void ExecCreateMultiApprovalColumns()
         {
             LoggerWithContext.Info(Context, "Instanll PlugIn", "创建多级审核表的FRECEIVERNAMES、FASCPROCINSTSTATE字段");
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             LoggerWithContext.Info(Context, "Instanll PlugIn", "获取需要增加字段的多级审核表");
 
@@ -86,14 +86,14 @@ namespace Kingdee.BOS.Install.PlugIn
                     LoggerWithContext.Info(Context, "Instanll PlugIn", $"Error:多级审核表{tb}创建字段失败 {ex.Message}");
                 }
             });
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
             LoggerWithContext.Info(Context, "Instanll PlugIn", "多级审核表的FRECEIVERNAMES、FASCPROCINSTSTATE字段创建完毕");
         }
 
         private void AlterMultiApprovalReceiver()
         {
             LoggerWithContext.Info(Context, "Instanll PlugIn", "开始修改多级审核表FApprovalReceiver字段");
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
 
             // ReceiverFieldName不为空，则一定已经创建了FRECEIVERNAMES、FASCPROCINSTSTATE这两个字段，因此这里只需要判断ReceiverFieldName存在即可
             var sql = @" SELECT A.FMATABNAME,C.KSQL_COL_NAME AS RECEIVERFIELDNAME FROM T_WF_MULTIAPPROVALDESC A
@@ -127,7 +127,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     LoggerWithContext.Info(Context, "Instanll PlugIn", $"Error:多级审核表{tb}修改FApprovalReceiver字段失败 {ex.Message}");
                 }
             });
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
             LoggerWithContext.Info(Context, "Instanll PlugIn", "多级审核表修改FApprovalReceiver字段完毕");
         }
     }

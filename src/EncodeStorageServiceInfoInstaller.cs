@@ -18,9 +18,9 @@ namespace Kingdee.BOS.Install.PlugIn
         public override void OnPreInstall(object s, AbstractKDInstaller e)
         {
             LoggerWithContext.Info(Context, "Instanll PlugIn", $"安装部署时开始加密云存储配置信息，DBId：{Context.DBId}，DataCenterName：{Context.DataCenterName}。");
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
             ExecEncodeStorageServiceInfo();
-            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+            LoggerWithContext.Info(Context, "Instanll PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
             LoggerWithContext.Info(Context, "Instanll PlugIn", $"安装部署时结束加密云存储配置信息。");
         }
 

@@ -21,9 +21,9 @@ namespace Kingdee.BOS.Install.PlugIn
             try
             {
                 LoggerWithContext.Info(Context, "BAS PlugIn", $"云之家用户映射单据，字段图像FURL加密存储，DBId：{Context.DBId}，DataCenterName：{Context.DataCenterName}。");
-                LoggerWithContext.Info(Context, "BAS PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+                LoggerWithContext.Info(Context, "BAS PlugIn", $"BeginTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
                 Encrypt();
-                LoggerWithContext.Info(Context, "BAS PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-mm-dd hh:mm:ss:fff")}");
+                LoggerWithContext.Info(Context, "BAS PlugIn", $"EndTime:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}");
                 LoggerWithContext.Info(Context, "BAS PlugIn", $"云之家用户映射单据，字段图像FURL加密存储。");
             }
             catch (Exception ex)

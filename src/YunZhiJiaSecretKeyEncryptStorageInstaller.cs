@@ -19,9 +19,9 @@ namespace Kingdee.BOS.Install.PlugIn
             try
             {
                 LoggerWithContext.Info(this.Context, "BAS PlugIn", string.Format("云之家秘钥加密存储（云之家公共号、云之家轻应用），DBId：{0}，DataCenterName：{1}。", this.Context.DBId, this.Context.DataCenterName));
-                LoggerWithContext.Info(this.Context, "BAS PlugIn", string.Format("BeginTime:{0}", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")));
+                LoggerWithContext.Info(this.Context, "BAS PlugIn", string.Format("BeginTime:{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")));
                 this.Encrypt();
-                LoggerWithContext.Info(this.Context, "BAS PlugIn", string.Format("EndTime:{0}", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss:fff")));
+                LoggerWithContext.Info(this.Context, "BAS PlugIn", string.Format("EndTime:{0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")));
                 LoggerWithContext.Info(this.Context, "BAS PlugIn", "云之家秘钥加密存储（云之家公共号、云之家轻应用）。");
             }
             catch (Exception ex)
