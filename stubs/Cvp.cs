@@ -49,16 +49,14 @@ namespace Kingdee.BOS.Core.Cvp
 namespace Kingdee.BOS.ServiceHelper.CvpManage
 {
     /// <summary>
-    /// Settings and field relations are kept in memory, for each DBId.
+    /// Settings are kept in T_BOS_CVPSETTING, field relations in T_BOS_CVPRELATION.
     /// </summary>
     public static class CvpServiceHelper
     {
-        private static readonly Dictionary<string, Dictionary<string, CvpCreateSetting>> settings = new Dictionary<string, Dictionary<string, CvpCreateSetting>>();
-        private static readonly Dictionary<string, Dictionary<string, string>> relations = new Dictionary<string, Dictionary<string, string>>();
-
         public static bool IsCvpSettingExists(Context ctx, string cvpId)
         {
-            return Of(settings, ctx).ContainsKey(cvpId);
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT 1 FROM T_BOS_CVPSETTING WHERE FID = @FID",
+                null, null, System.Data.CommandType.Text, new SqlParam("@FID", KDDbType.String, cvpId)).Count > 0;
         }
 
         /// <summary>
@@ -66,7 +64,8 @@ namespace Kingdee.BOS.ServiceHelper.CvpManage
         /// </summary>
         public static bool CreateCvpSetting(Context ctx, CvpCreateSetting setting)
         {
-            return Of(settings, ctx).TryAdd(setting.Id, setting);
+            return DBUtils.Execute(ctx, "INSERT INTO T_BOS_CVPSETTING (FID, FNAME) SELECT @FID, @FNAME WHERE NOT EXISTS (SELECT 1 FROM T_BOS_CVPSETTING WHERE FID = @FID)",
+                new SqlParam("@FID", KDDbType.String, setting.Id), new SqlParam("@FNAME", KDDbType.String, setting.Name)) > 0;
         }
 
         /// <summary>
@@ -93,7 +92,8 @@ namespace Kingdee.BOS.ServiceHelper.CvpManage
         /// </summary>
         public static CvpTableRelation GetCvpRelationFieldsTable(Context ctx, string tableName, List<string> fieldKeys)
         {
-            return new CvpTableRelation { FieldItems = fieldKeys.Where(Of(relations, ctx).ContainsKey).ToList() };
+            var related = DBUtils.ExecuteDynamicObject(ctx, "SELECT FFIELDKEY FROM T_BOS_CVPRELATION").Select(row => ObjectUtils.GetString(row["FFIELDKEY"]));
+            return new CvpTableRelation { FieldItems = fieldKeys.Where(key => related.Contains(key, StringComparer.OrdinalIgnoreCase)).ToList() };
         }
 
         public static string EnCvp(Context ctx, string cvpId, string value)
@@ -105,22 +105,14 @@ namespace Kingdee.BOS.ServiceHelper.CvpManage
             return new AESEncryptor(cvpId).Encrypt(Encoding.UTF8.GetBytes(value)).ToBase64();
         }
 
-        /// <summary>(own)</summary>
+        /// <summary>
+        /// Relates each field key that is not related yet to the setting (own).
+        /// </summary>
         internal static void Relate(Context ctx, string cvpId, IEnumerable<string> fieldKeys)
         {
-            foreach (var key in fieldKeys)
-            {
-                Of(relations, ctx)[key] = cvpId;
-            }
-        }
-
-        private static Dictionary<string, T> Of<T>(Dictionary<string, Dictionary<string, T>> store, Context ctx)
-        {
-            if (!store.TryGetValue(ctx.DBId, out var items))
-            {
-                store[ctx.DBId] = items = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
-            }
-            return items;
+            DBUtils.ExecuteBatch(ctx, fieldKeys.Select(key => new SqlObject(
+                "INSERT INTO T_BOS_CVPRELATION (FFIELDKEY, FCVPID) SELECT @FFIELDKEY, @FCVPID WHERE NOT EXISTS (SELECT 1 FROM T_BOS_CVPRELATION WHERE UPPER(FFIELDKEY) = UPPER(@FFIELDKEY))",
+                new List<SqlParam> { new SqlParam("@FFIELDKEY", KDDbType.String, key), new SqlParam("@FCVPID", KDDbType.String, cvpId) })).ToList());
         }
     }
 }
@@ -137,15 +129,14 @@ namespace Kingdee.BOS.ServiceHelper
     }
 
     /// <summary>
-    /// The base key is kept in memory, for each DBId.
+    /// The base key is the one row of T_BAS_BASESECRETKEY.
     /// </summary>
     public static class PublicAccountServiceHelper
     {
-        private static readonly Dictionary<string, string> baseKeys = new Dictionary<string, string>();
-
         public static bool QueryOrCreateBaseSecretKey(Context ctx)
         {
-            baseKeys.TryAdd(ctx.DBId, Guid.NewGuid().ToString("N"));
+            DBUtils.Execute(ctx, "INSERT INTO T_BAS_BASESECRETKEY (FKEY) SELECT @FKEY WHERE NOT EXISTS (SELECT 1 FROM T_BAS_BASESECRETKEY)",
+                new SqlParam("@FKEY", KDDbType.String, Guid.NewGuid().ToString("N")));
             return true;
         }
 
@@ -155,13 +146,14 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         /// <summary>
-        /// Encrypts each non-empty value of the column with the base key; gives the count (own).
+        /// Encrypts with the base key each non-empty value of the column not encrypted yet, marks it
+        /// FISENCRYPTED '1'; gives the count (own).
         /// </summary>
         internal static int EncryptColumn(Context ctx, string tableName, string columnName)
         {
-            var encryptor = new AESEncryptor(baseKeys[ctx.DBId]);
-            var rows = DBUtils.ExecuteDynamicObject(ctx, $"SELECT FID, {columnName} FROM {tableName} WHERE {columnName} <> ''");
-            DBUtils.ExecuteBatch(ctx, rows.Select(row => new SqlObject($"UPDATE {tableName} SET {columnName} = @VALUE WHERE FID = @FID", new List<SqlParam>
+            var encryptor = new AESEncryptor(DBUtils.ExecuteScalar<string>(ctx, "SELECT FKEY FROM T_BAS_BASESECRETKEY"));
+            var rows = DBUtils.ExecuteDynamicObject(ctx, $"SELECT FID, {columnName} FROM {tableName} WHERE {columnName} <> '' AND FISENCRYPTED = '0'");
+            DBUtils.ExecuteBatch(ctx, rows.Select(row => new SqlObject($"UPDATE {tableName} SET {columnName} = @VALUE, FISENCRYPTED = '1' WHERE FID = @FID", new List<SqlParam>
             {
                 new SqlParam("@VALUE", KDDbType.String, encryptor.Encrypt(Encoding.UTF8.GetBytes(ObjectUtils.GetString(row[columnName]))).ToBase64()),
                 new SqlParam("@FID", KDDbType.Int32, row["FID"])

@@ -98,7 +98,7 @@ INSERT INTO T_BAS_YUNZHIJIAINFO (FEID, FISPRIVATE, FISSENDMSG, FCLOUDSERVICEHOST
         }
 
         [Fact]
-        public void YunZhiJiaSecretKeyEncryptStorageInstaller_encrypts_the_account_keys_and_app_secrets()
+        public void YunZhiJiaSecretKeyEncryptStorageInstaller_encrypts_the_account_keys_and_app_secrets_once()
         {
             var ctx = Host.NewDatabase();
             Host.Execute(ctx, @"INSERT INTO T_BAS_PUBLICACCOUNT (FID, FACCOUNTKEY) VALUES (1, 'key1'), (2, '');
@@ -106,10 +106,15 @@ INSERT INTO T_BAS_YUNZHIJIAINFO (FEID, FISPRIVATE, FISSENDMSG, FCLOUDSERVICEHOST
 
             var log = Host.Run(ctx, new YunZhiJiaSecretKeyEncryptStorageInstaller());
 
-            Assert.Matches($"^1\\|{Base64}\\|2\\|$", string.Join("|", Host.Rows(ctx, "SELECT * FROM T_BAS_PUBLICACCOUNT ORDER BY FID")));
+            Assert.Matches($"^1\\|{Base64}\\|2\\|$", string.Join("|", Host.Rows(ctx, "SELECT FID, FACCOUNTKEY FROM T_BAS_PUBLICACCOUNT ORDER BY FID")));
             Assert.DoesNotMatch("secret", string.Join("|", Host.Rows(ctx, "SELECT FAPPSECRET FROM T_BAS_LIGHTAPP")));
             Assert.Contains("云之家公共号加密行数:1", log);
             Assert.Contains("云之家轻应用加密行数:2", log);
+            var afterFirstRun = Host.Dump(ctx);
+            log = Host.Run(ctx, new YunZhiJiaSecretKeyEncryptStorageInstaller());
+            Assert.Equal(afterFirstRun, Host.Dump(ctx));
+            Assert.Contains("云之家公共号加密行数:0", log);
+            Assert.Contains("云之家轻应用加密行数:0", log);
         }
 
         [Theory]
