@@ -254,9 +254,11 @@ namespace Kingdee.BOS.Install.PlugIn
                 }
                 catch (Exception ex)
                 {
-                    // A failure on one table is logged at info level and the loop goes on with the
-                    // next table; the finally block clears the buffers so no SQL carries over.
-                    LoggerWithContext.Info(base.Context, "Install PlugIn",ex.Message);
+                    // A failure on one table is logged as an error and its item is taken out of the
+                    // result, so it is not filled; the loop goes on with the next table, and the
+                    // finally block clears the buffers so no SQL carries over.
+                    LoggerWithContext.Error(base.Context, "Install PlugIn",ex.Message, ex);
+                    tempObjs.Remove(obj);
                 }
                 finally
                 {
@@ -346,7 +348,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     // gets ".5" and its child gets ".5.9".
                     sbSql.AppendLine("  (CASE WHEN LEN(FFULLPARENTID)>0 THEN LTRIM(FFULLPARENTID)+'.'++CAST(FID AS VARCHAR) ELSE '.'");
                     sbSql.AppendLine("   \t+CAST(FID AS VARCHAR)END)AS FFULLPARENTID");
-                    sbSql.AppendLine("   ,FLEFT,FRIGHT ,CAST(ROW_NUMBER() OVER (ORDER BY FID) AS NVARCHAR(max))AS SEQ ");
+                    sbSql.AppendLine("   ,FLEFT,FRIGHT ,CAST(replicate(0,5-len(CAST(ROW_NUMBER() OVER (ORDER BY FID) AS NVARCHAR(max))))+CAST(ROW_NUMBER() OVER (ORDER BY FID) AS NVARCHAR(max)) AS NVARCHAR(max))AS SEQ ");
                     sbSql.AppendFormat("   FROM {0} WHERE FPARENTID=0 ",item.GroupTableName);
                     sbSql.AppendLine(" UNION ALL ");
                     sbSql.AppendLine(" SELECT C.FID,C.FNUMBER,C.FGROUPID,C.FPARENTID,");
@@ -356,8 +358,9 @@ namespace Kingdee.BOS.Install.PlugIn
                     sbSql.AppendLine(" (");
                     sbSql.AppendLine(" CAST(");
                     // SEQ is the parent's SEQ plus a sibling number padded to five digits plus the
-                    // depth, so sorting SEQ as text puts each child after its parent, e.g. "1"
-                    // then "1000011".
+                    // depth, and a root's is its number padded the same way, so sorting SEQ as text
+                    // puts each child after its parent and before the next root, e.g. "00001" then
+                    // "00001000011".
                     sbSql.AppendLine(" \tP.SEQ+ replicate(0,5-len(CAST(ROW_NUMBER() OVER (ORDER BY C.FFULLPARENTID) AS NVARCHAR(max))))  ");
                     sbSql.AppendLine(" +CAST(ROW_NUMBER() OVER (ORDER BY C.FFULLPARENTID) AS NVARCHAR(max))+");
                     sbSql.AppendLine(" CAST(LEN(C.FFULLPARENTID)-LEN(REPLACE(C.FFULLPARENTID,'.','')) AS VARCHAR(Max))");

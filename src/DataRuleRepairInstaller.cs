@@ -83,13 +83,13 @@ namespace Kingdee.BOS.Install.PlugIn
             {
                 sql_pub_sec_datarule = string.Format(@"/*dialect*/
 UPDATE T_SEC_DATARULE 
-SET FXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with ""') 
+SET FXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with """"') 
 WHERE FITEMID='{0}' AND FXML IS NOT NULL
 ", safeRuleId);
 
                 sql_datarlue_detail = string.Format(@"/*dialect*/ 
 UPDATE T_SEC_DATARULE 
-SET FDETAILXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with ""') 
+SET FDETAILXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with """"') 
 WHERE FITEMID='{0}' AND FDETAILXML IS NOT NULL
 ", safeRuleId);
             }
