@@ -210,12 +210,12 @@ namespace Kingdee.BOS.Install.PlugIn
                         // An existing level table is kept and not recreated, and its item is not
                         // added to the result, so it is not refilled later; only the index is
                         // dropped and re-added below.
-                        string strIndex = string.Format($"IF EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{strIndexName}') DROP INDEX {strGroupLevelTableName}.{strIndexName}");
+                        string strIndex = $"IF EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{strIndexName}') DROP INDEX {strGroupLevelTableName}.{strIndexName}";
                         lstSql.Add(strIndex);
                         string strIdSql = string.Empty;
                         if (base.Context.DatabaseType == Kingdee.BOS.DatabaseType.Oracle || base.Context.DatabaseType == Kingdee.BOS.DatabaseType.Sybase || base.Context.DatabaseType == Kingdee.BOS.DatabaseType.SybaseIQ)
                         {
-                            strIdSql = string.Format($"/*dialect*/UPDATE {strGroupLevelTableName} T SET T.ID=ROWNUM ");
+                            strIdSql = $"/*dialect*/UPDATE {strGroupLevelTableName} T SET T.ID=ROWNUM ";
                             lstSql.Add(strIdSql);
                         }
                     }
@@ -244,11 +244,11 @@ namespace Kingdee.BOS.Install.PlugIn
                         obj.LevelNum = iCount;
                         tempObjs.Add(obj);
                     }
-                    string strSql = string.Format($"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{strIndexName}') CREATE INDEX {strIndexName} ON {strGroupLevelTableName} ( FGROUPID ); ");
+                    string strSql = $"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{strIndexName}') CREATE INDEX {strIndexName} ON {strGroupLevelTableName} ( FGROUPID ); ";
                     lstSql.Add(strSql);
                     // P_ALTERPK takes the key name, the table and the key column; it runs for
                     // existing and new tables alike.
-                    string strPKSql = string.Format($"EXEC P_ALTERPK '{strPrimaryKey}', '{strGroupLevelTableName}', 'ID', '1' ");
+                    string strPKSql = $"EXEC P_ALTERPK '{strPrimaryKey}', '{strGroupLevelTableName}', 'ID', '1' ";
                     lstSql.Add(strPKSql);
                     DBUtils.ExecuteBatch(base.Context, lstSql, 100);
                 }
@@ -291,10 +291,10 @@ namespace Kingdee.BOS.Install.PlugIn
                 {
                     // Each FGROUPn column holds the n-th id of the path and is VARCHAR(8), so ids
                     // longer than eight characters do not fit.
-                    groupSql.AppendLine($" ,FGROUP{i.ToString()} VARCHAR(8)");
+                    groupSql.AppendLine($" ,FGROUP{i} VARCHAR(8)");
                 }
             }
-            groupSql.AppendFormat($" ,CONSTRAINT {strPrimaryKey} PRIMARY KEY (ID)");
+            groupSql.Append($" ,CONSTRAINT {strPrimaryKey} PRIMARY KEY (ID)");
             groupSql.AppendLine("  ) ");
             lstSql.Add(groupSql.ToString());
         }
