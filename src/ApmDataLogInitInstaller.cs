@@ -44,36 +44,35 @@ namespace Kingdee.BOS.Install.PlugIn
             // FENTITYOPERATETYPE.
             DynamicObjectCollection logs = this.GetMonitorTable(base.Context);
             //循环日志表
-            string wholesql = string.Empty, diffSql = string.Empty,
-                   wholeBackSql = string.Empty, diffBackSql = string.Empty;
+            string diffTableName = string.Empty, diffBackTableName = string.Empty;
             List<string> processes = new List<string>();
             List<string> sqls = new List<string>();
             foreach (DynamicObject log in logs)
             {
                 // Only the FDIFFTABLENAME and FDIFFBACKTABLE columns are used, even though the
                 // query also returns the whole-table columns.
-                wholesql = Convert.ToString(log["FDIFFTABLENAME"]);
-                diffBackSql = Convert.ToString(log["FDIFFBACKTABLE"]);
+                diffTableName = Convert.ToString(log["FDIFFTABLENAME"]);
+                diffBackTableName = Convert.ToString(log["FDIFFBACKTABLE"]);
 
 
                 // Table names are placed directly into the SQL, so only names made of letters,
                 // digits and underscores get through; other names are silently skipped.
-                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(wholesql) && IsValidTableName(wholesql))
+                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(diffTableName) && IsValidTableName(diffTableName))
                 {
                     // Guards on the table existing and the column being absent, so rerunning the
                     // batch is a no-op.
                     sqls.Add(string.Format(@"IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}') 
                                              IF NOT EXISTS (SELECT 1 FROM KSQL_USERCOLUMNS WHERE KSQL_COL_TABNAME = '{0}' AND KSQL_COL_NAME IN ('FENTITYOPERATETYPE')) 
-                                                ALTER TABLE {0} ADD(FENTITYOPERATETYPE INT)", wholesql));
-                    processes.Add(wholesql);
+                                                ALTER TABLE {0} ADD(FENTITYOPERATETYPE INT)", diffTableName));
+                    processes.Add(diffTableName);
                 }
 
-                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(diffBackSql) && IsValidTableName(diffBackSql))
+                if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(diffBackTableName) && IsValidTableName(diffBackTableName))
                 {
                     sqls.Add(string.Format(@"IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}') 
                                              IF NOT EXISTS (SELECT 1 FROM KSQL_USERCOLUMNS WHERE KSQL_COL_TABNAME = '{0}' AND KSQL_COL_NAME IN ('FENTITYOPERATETYPE')) 
-                                                ALTER TABLE {0} ADD(FENTITYOPERATETYPE INT)", diffBackSql));
-                    processes.Add(diffBackSql);
+                                                ALTER TABLE {0} ADD(FENTITYOPERATETYPE INT)", diffBackTableName));
+                    processes.Add(diffBackTableName);
                 }
             }
 
@@ -102,8 +101,8 @@ namespace Kingdee.BOS.Install.PlugIn
         /// <returns></returns>
         private DynamicObjectCollection GetMonitorTable(Context ctx)
         {
-            var runtimeClearSql = @"SELECT FWHOLETABLENAME,FDIFFTABLENAME,FWHOLEBACKTABLE,FDIFFBACKTABLE FROM T_APM_DATAMONITORMAP";
-            return DBUtils.ExecuteDynamicObject(ctx, runtimeClearSql);
+            var sql = @"SELECT FWHOLETABLENAME,FDIFFTABLENAME,FWHOLEBACKTABLE,FDIFFBACKTABLE FROM T_APM_DATAMONITORMAP";
+            return DBUtils.ExecuteDynamicObject(ctx, sql);
         }
     }
 }
