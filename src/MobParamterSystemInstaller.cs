@@ -24,7 +24,7 @@ namespace Kingdee.BOS.Install.PlugIn
             try
             {
                 // 初始化cvp密钥
-                LoggerWithContext.Info(Context, "MOB Install PlugIn", $"快捷审批密钥和cvp密钥更新开始,Id:{"MOB_QuickApprovalKey"}，key:{"FKDCAppPubKey"}");
+                LoggerWithContext.Info(Context, "MOB Install PlugIn", "快捷审批密钥和cvp密钥更新开始,Id:MOB_QuickApprovalKey，key:FKDCAppPubKey");
                 CvpCreateSetting setting = new CvpCreateSetting
                 {
                     Id = "MOB_QuickApprovalKey",
@@ -38,7 +38,7 @@ namespace Kingdee.BOS.Install.PlugIn
                 // FKDCAppPubKey under MOB_LightAppConfig is saved through this setting, and this
                 // runs on every install.
                 ThirdPartySystemServiceHelper.SaveSysParamter(e.Context, setting, "MOB_LightAppConfig", keys);
-                LoggerWithContext.Info(Context, "MOB Install PlugIn", $"快捷审批密钥和cvp密钥更新结束,Id:{"MOB_QuickApprovalKey"}，key:{"FKDCAppPubKey"}");
+                LoggerWithContext.Info(Context, "MOB Install PlugIn", "快捷审批密钥和cvp密钥更新结束,Id:MOB_QuickApprovalKey，key:FKDCAppPubKey");
 
                 // 银行账号加密存储
                 LoggerWithContext.Info(Context, "MOB Install PlugIn", "掌上报销银行账号加密开始");
@@ -61,7 +61,7 @@ namespace Kingdee.BOS.Install.PlugIn
                         // When no rows match, this return leaves OnPostInstall at once, so the end
                         // log line is skipped.
                         if (models == null || !models.Any()) return;
-                        List<SqlObject> AllCreateList = new List<SqlObject>();
+                        List<SqlObject> updateCommands = new List<SqlObject>();
                         foreach (var item in models)
                         {
                             string fid = Convert.ToString(PropertyUtil.GetPropertyValue(item, "FID"));
@@ -73,12 +73,12 @@ namespace Kingdee.BOS.Install.PlugIn
                                 SqlObject command = new SqlObject(@"UPDATE T_MOB_USERCONFIG SET FVALUE=@NEWVALUE WHERE FID = @FID",
                                                                   new List<SqlParam>() { new SqlParam(@"@NEWVALUE", KDDbType.String, newValue),
                                                                   new SqlParam(@"@FID", KDDbType.String, fid) });
-                                AllCreateList.Add(command);
+                                updateCommands.Add(command);
                             }
                         }
                         // All the updates go as one batch, only after every value has been
                         // encrypted.
-                        DBUtils.ExecuteBatch(e.Context, AllCreateList);
+                        DBUtils.ExecuteBatch(e.Context, updateCommands);
                     }
                     catch (Exception ex)
                     {
@@ -115,8 +115,7 @@ namespace Kingdee.BOS.Install.PlugIn
         {
             try
             {
-                var newValue = CvpServiceHelper.EnCvp(ctx, cvpId, value);
-                return newValue;
+                return CvpServiceHelper.EnCvp(ctx, cvpId, value);
 
             }
             catch (Exception ex)
