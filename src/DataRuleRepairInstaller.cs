@@ -76,7 +76,7 @@ namespace Kingdee.BOS.Install.PlugIn
             // becomes an empty string.
             string safeRuleId = (strRuleId ?? string.Empty).Replace("'", "''");
             string sql_pub_sec_datarule = string.Empty;
-            string sql_datarlue_detail = string.Empty;
+            string sql_datarule_detail = string.Empty;
             // Only SQL Server uses the XML modify method; MySQL, Oracle and DM use updatexml. Any
             // other database type leaves both statements empty and nothing runs.
             if (ctx.DatabaseType == DatabaseType.MicrosoftSQLServer)
@@ -87,7 +87,7 @@ SET FXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with
 WHERE FITEMID='{0}' AND FXML IS NOT NULL
 ", safeRuleId);
 
-                sql_datarlue_detail = string.Format(@"/*dialect*/ 
+                sql_datarule_detail = string.Format(@"/*dialect*/ 
 UPDATE T_SEC_DATARULE 
 SET FDETAILXML.modify('replace value of (/DataRule/CustomFilterSetting/text())[1] with """"') 
 WHERE FITEMID='{0}' AND FDETAILXML IS NOT NULL
@@ -102,7 +102,7 @@ SET FXML = updatexml(FXML,'/DataRule/CustomFilterSetting/text()', '')
 WHERE  FITEMID='{0}' AND FXML IS NOT NULL
 ", safeRuleId);
 
-                sql_datarlue_detail = string.Format(@"/*dialect*/ 
+                sql_datarule_detail = string.Format(@"/*dialect*/ 
 UPDATE T_SEC_DATARULE SET FDETAILXML = updatexml(FDETAILXML,'/DataRule/CustomFilterSetting/text()', '') 
 WHERE  FITEMID='{0}' AND FDETAILXML IS NOT NULL
 ", safeRuleId);
@@ -113,9 +113,9 @@ WHERE  FITEMID='{0}' AND FDETAILXML IS NOT NULL
                 DBUtils.Execute(ctx, sql_pub_sec_datarule);
             }
 
-            if (!StringUtils.IsEmpty(sql_datarlue_detail))
+            if (!StringUtils.IsEmpty(sql_datarule_detail))
             {
-                DBUtils.Execute(ctx, sql_datarlue_detail);
+                DBUtils.Execute(ctx, sql_datarule_detail);
             }
         }
 
@@ -130,22 +130,22 @@ WHERE  FITEMID='{0}' AND FDETAILXML IS NOT NULL
             string filterSetting = this.SerializeCustomFilter(billMeta, dy);
             // For an empty id or an empty stored XML, LoadDataRule returns a bare rule; the fields
             // set below still make the save target this row.
-            var dataRule1 = LoadDataRule(ctx, strRuleId);
-            dataRule1.CustomFilterSetting = filterSetting;
-            dataRule1.DataRuleTable = "T_SEC_DATARULE";
-            dataRule1.Id = strRuleId;
+            var dataRule = LoadDataRule(ctx, strRuleId);
+            dataRule.CustomFilterSetting = filterSetting;
+            dataRule.DataRuleTable = "T_SEC_DATARULE";
+            dataRule.Id = strRuleId;
 
-            this.SaveDataRule(ctx, dataRule1);
+            this.SaveDataRule(ctx, dataRule);
 
 
-            var dataRule2 = LoadDetailDataRule(ctx, strRuleId);
-            dataRule2.CustomFilterSetting = filterSetting;
-            dataRule2.Id = strRuleId;
+            var detailDataRule = LoadDetailDataRule(ctx, strRuleId);
+            detailDataRule.CustomFilterSetting = filterSetting;
+            detailDataRule.Id = strRuleId;
             // Only passed along in the rule; SaveDetailDataRule overwrites DataRuleTable and
             // always updates FDETAILXML of T_SEC_DATARULE.
-            dataRule2.DataRuleTable = "T_SEC_DATARULE_DETAIL";
+            detailDataRule.DataRuleTable = "T_SEC_DATARULE_DETAIL";
 
-            this.SaveDetailDataRule(ctx, dataRule2);
+            this.SaveDetailDataRule(ctx, detailDataRule);
 
         }
 
@@ -267,8 +267,8 @@ SELECT LENGTH(FXML) FXMLLEN,LENGTH(FDETAILXML) FDETAILXMLLEN FROM T_SEC_DATARULE
         {
             DataRule dataRule = new DataRule
             {
-                Id = (pkValue),
-                DataRuleTable = ("T_SEC_DATARULE")
+                Id = pkValue,
+                DataRuleTable = "T_SEC_DATARULE"
             };
             if (!StringUtils.IsEmpty(pkValue))
             {
@@ -278,8 +278,7 @@ SELECT LENGTH(FXML) FXMLLEN,LENGTH(FDETAILXML) FDETAILXMLLEN FROM T_SEC_DATARULE
         }
         private DataRule LoadDetailDataRule(Context ctx, string pkValue)
         {
-            DataRule dataRule = GetDetailDataRule(ctx, pkValue);
-            return dataRule;
+            return GetDetailDataRule(ctx, pkValue);
         }
 
 
