@@ -96,11 +96,11 @@ namespace Kingdee.BOS.Install.PlugIn
                 #region 生成ID 初始化用户记录
                 //如果是要插入协议数据，需要使用SEQUENCE的方式去构造插入的数据
                 List<string> sqls = new List<string>();
-                SequenceReader reader2 = new SequenceReader(ctx);
+                SequenceReader sequenceReader = new SequenceReader(ctx);
                 // Two ids per user, taken in pairs: a user with index n gets ids[2n] and
                 // ids[2n+1]; for 3 users, 6 ids.
                 int seqCount = dicAgree.Count * 2;//每个用户两条记录
-                int[] ids = reader2.GetSequence<int>("T_SEC_PRIVACYPOLICYINFO", seqCount).ToArray();
+                int[] ids = sequenceReader.GetSequence<int>("T_SEC_PRIVACYPOLICYINFO", seqCount).ToArray();
                 int i = 0;
                 foreach (KeyValuePair<long, string> entry in dicAgree)
                 {

@@ -142,8 +142,8 @@ namespace Kingdee.BOS.Install.PlugIn
                                                 <FStartCollaborativeCloud>True</FStartCollaborativeCloud>
                                         </Kd8de3968cf724ca2>";
 
-                string strSql = string.Format(@"insert into T_BAS_SYSPARAMETER(FID,FORGID,FACCTBOOKID,FPARAMETEROBJID,FPARAMETERS,FACCTPOLICYID,FCREATORID,FMODIFIERID)
-                                                    values(@FID,@FORGID,@FACCTBOOKID,@FPARAMETEROBJID,@FPARAMETERS,@FACCTPOLICYID,@FCREATORID,@FMODIFIERID)");
+                string strSql = @"insert into T_BAS_SYSPARAMETER(FID,FORGID,FACCTBOOKID,FPARAMETEROBJID,FPARAMETERS,FACCTPOLICYID,FCREATORID,FMODIFIERID)
+                                                    values(@FID,@FORGID,@FACCTBOOKID,@FPARAMETEROBJID,@FPARAMETERS,@FACCTPOLICYID,@FCREATORID,@FMODIFIERID)";
 
                 List<SqlParam> parameter = new List<SqlParam>();
                 parameter.Add(new SqlParam("@FID", KDDbType.String, FID));
@@ -175,7 +175,7 @@ namespace Kingdee.BOS.Install.PlugIn
             //云之家入住提醒
             string addConsoleSubFunc = @"INSERT INTO T_META_CONSOLESUBFUNC(FSUBFUNCID,FNUMBER,FSUBSYSTEMID,FSEQ,FISDEFAULT) VALUES ('5c3be7b69aa162',N'YZJJC',N'YDSZ',0,1) ;";
 
-            string delConsoleSunFunc = @"DELETE T_META_CONSOLESUBFUNC WHERE FSubFuncID='5c3be7b69aa162' ;";
+            string delConsoleSubFunc = @"DELETE T_META_CONSOLESUBFUNC WHERE FSubFuncID='5c3be7b69aa162' ;";
 
             string addTopClassSub = @"insert into T_META_TOPCLASS(FTOPCLASSID,FSEQ,FVISIBLE,FISDEFAULT,FICON) values('5BADA49A-F83D-437F-A806-D080B95AD16A',5,0,1,'CollaborativeCloud');";
 
@@ -191,7 +191,7 @@ namespace Kingdee.BOS.Install.PlugIn
             // Both fixed rows are always deleted before one is re-added, so repeated runs never
             // insert duplicate keys.
             List<string> listSql = new List<string>();
-            listSql.Add(delConsoleSunFunc);
+            listSql.Add(delConsoleSubFunc);
             listSql.Add(delTopClassSub);
             listSql.Add(deSqlSignIn);
             listSql.Add(noCollHomeSql);
