@@ -38,7 +38,7 @@ namespace Kingdee.BOS.Install.PlugIn
                     // Base64.
                     string FAPPSECRET = Guid.NewGuid().ToString("N");
                     AESEncryptor encryptor = new AESEncryptor("SimplePassport");
-                    FAPPSECRET = Extentions.ToBase64(encryptor.Encrypt(Convert.FromBase64String(FAPPSECRET)));
+                    FAPPSECRET = encryptor.Encrypt(Convert.FromBase64String(FAPPSECRET)).ToBase64();
                     // This string is passed as the Int32 value of FVALIDITYTIME.
                     string FVALIDITYTIME = "10";
                     string FREQUIREWHITELIST = "A";
